@@ -1,0 +1,4 @@
+namespace CubeTreeDemo
+{
+    internal delegate double HandleValueGetter(nint handle);
+}
