@@ -10,9 +10,9 @@ namespace CubeTreeDemo
             var box = new SyraVo.Stl(SyraVo.box3d_t.UnitBox);
             var tree = new SyveVan.CubeTree(box, 1e-3, System.Threading.CancellationToken.None, null);
             tree.UpdateAttach(new SyveVan.CbtrPickable() { Rgb = new(1, 1, 1) });
-            // Scales the same box in place by 0.6, so the cutter spans 0.6 of the tree's unit
-            // extent.
-            box.Transform(new SyraVo.mat4d_t(new(0.6, 0.6, 0.6)));
+            // Moves the same box in place by 0.6 along each axis, so the cutter overlaps the
+            // tree's far corner.
+            box.Transform(new SyraVo.mat4d_t(new SyraVo.vec3d_t(0.6, 0.6, 0.6)));
             using (var cutter = new SyraVo.NativeStl(box))
             {
                 tree.Substract(cutter, 0, true, true);

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using CubeTree;
+using static SyveVan.CubeTree;
 
 using Hi.Common.Messages;
 using Hi.Disp;

@@ -29,4 +29,25 @@ namespace SyveVan
         public nint node;
         public double diff;
     }
+
+    public partial class CubeTree
+    {
+        /// <summary>
+        /// Copies one defect node out of the native callback's buffers, which live only during the
+        /// callback.
+        /// </summary>
+        private static unsafe DefectNodeInfo ToDefectNodeInfo(box3d_t* box_p, int level, DefectTriWireInfoInterop* triWireInfos, long triWireCount)
+        {
+            var node = new DefectNodeInfo { Box = *box_p, Level = level };
+            for (long i = 0; i < triWireCount; i++)
+            {
+                node.TriWireInfos.Add(new DefectNodeInfo.TriWireInfo {
+                    Tri = triWireInfos[i].Tri,
+                    EdgeIndex = triWireInfos[i].EdgeIndex,
+                    TriWireRelation = triWireInfos[i].TriWireRelation,
+                });
+            }
+            return node;
+        }
+    }
 }

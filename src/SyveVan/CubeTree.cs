@@ -342,7 +342,7 @@ static void throw_if_no_cubetree_session() {
 static bool try_read_head_or_check_new_internal(string file_path) {
     CubeTreeFileHeadCheck head_check = CubeTreeFile.CheckHead(file_path);
     switch (head_check) {
-        case CubeTreeFileHeadCheck.NoError:
+        case CubeTreeFileHeadCheck.CubeTree:
             return false;
         case CubeTreeFileHeadCheck.NotCubeTree:
             throw new InvalidDataException(

@@ -26,9 +26,9 @@ public class WireCube : IDisplayee, IExpandToBox3d
     public static vec3d_t GetCornerVertex(box3d_t box, int corner)
     {
         return new vec3d_t(
-            (corner & 1) != 0 ? box.Max.X : box.Min.X,
-            (corner & 0b10) != 0 ? box.Max.Y : box.Min.Y,
-            (corner & 0b100) != 0 ? box.Max.Z : box.Min.Z);
+            (corner & 1) != 0 ? box.Max.x : box.Min.x,
+            (corner & 0b10) != 0 ? box.Max.y : box.Min.y,
+            (corner & 0b100) != 0 ? box.Max.z : box.Min.z);
     }
 
     public static Segment3d GetEdgeSegment3d(box3d_t box, int edgeIndex)
