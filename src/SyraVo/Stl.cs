@@ -113,7 +113,7 @@ namespace SyraVo
             vec3d_t At(PairZr p, int i) => new(p.R * Math.Cos(2 * Math.PI * i / n), p.R * Math.Sin(2 * Math.PI * i / n), p.Z);
             for (int i = 0; i < n; i++)
             {
-                int j = i + 1;
+                int j = (i + 1) % n; // the last step closes on ring point 0 itself, so the seam edges match exactly
                 if (profile.Count > 0 && profile[0].R > 0)
                     stl.Tris.Add(new tri3d_t(new vec3d_t(0, 0, profile[0].Z), At(profile[0], j), At(profile[0], i)));
                 for (int k = 0; k + 1 < profile.Count; k++)

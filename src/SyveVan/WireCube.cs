@@ -8,7 +8,7 @@ public class WireCube : IDisplayee, IExpandToBox3d
 {
     /// <summary>
     /// Edge index bits: bits 2-3 give the axis, bit 0 sets the next axis (dir+1)%3, bit 1 the one
-    /// after. Example: edge 6 gives dir 1, th1 = Z, so corners 4 (head) and 6 (tail).
+    /// after. Example: edge 6 gives dir 1, th1 = X, so corners 1 (head) and 3 (tail).
     /// </summary>
     public static int GetCorner(int edgeIndex, bool isTail)
     {
