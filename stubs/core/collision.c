@@ -76,6 +76,9 @@ static int pair_flag(const collidable_row *a, const collidable_row *b, const mat
     return FLAG_OUTSIDE;
 }
 
+/* Worst first: a collision, a pair within the safe distance, an unknown answer, then outside. */
+static int severity(int f) { return f == FLAG_UNDEFINED ? 2 : f == FLAG_OUTSIDE ? 3 : f; }
+
 EXPORT int collision__detect_pairs(int64_t asmb_id, int64_t root_id, const collidable_row *rows, int count,
                                    const pair_record *pairs, int pair_count, int cap, pair_answer *answers,
                                    int *collidable_flags, int *primary) {
@@ -92,9 +95,9 @@ EXPORT int collision__detect_pairs(int64_t asmb_id, int64_t root_id, const colli
         }
         int f = pair_flag(&rows[a], &rows[b], &p->last_mat_ab, p->safe_distance, cap > 0 ? (size_t)cap : 0);
         answers[i].flag = f, answers[i].state = 1;
-        if (f < collidable_flags[a]) collidable_flags[a] = f;
-        if (f < collidable_flags[b]) collidable_flags[b] = f;
-        if (f < *primary) *primary = f;
+        if (severity(f) < severity(collidable_flags[a])) collidable_flags[a] = f;
+        if (severity(f) < severity(collidable_flags[b])) collidable_flags[b] = f;
+        if (severity(f) < severity(*primary)) *primary = f;
     }
     return 0;
 }
