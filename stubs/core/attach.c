@@ -315,7 +315,8 @@ EXPORT void cube_tree_gate__release_owner(cube_tree_gate *g) {
 EXPORT cube_tree *cube_tree_gate__enter_read(cube_tree_gate *g) {
     if (!g) return NULL;
     pthread_mutex_lock(&g->m);
-    while (g->writer_active) pthread_cond_wait(&g->cv, &g->m);
+    /* Waiting writers go first, so a stream of readers cannot starve delete_tree. */
+    while (g->writer_active || g->writers_waiting) pthread_cond_wait(&g->cv, &g->m);
     cube_tree *t = g->deleted ? NULL : g->tree;
     if (t) g->readers++;
     pthread_mutex_unlock(&g->m);
@@ -338,6 +339,7 @@ static int write_begin(cube_tree_gate *g) {
     g->writers_waiting--;
     int ok = !g->deleted;
     g->writer_active = ok;
+    if (!ok) pthread_cond_broadcast(&g->cv);
     pthread_mutex_unlock(&g->m);
     return ok;
 }
