@@ -44,6 +44,7 @@ box3d box_empty(void);                                  /* min +inf, max -inf */
 void box_add(box3d *b, vec3d p);
 void box_union(box3d *dst, const box3d *src);           /* no-op for an empty src */
 int box_is_empty(const box3d *b);
+vec3d box_corner(const box3d *b, int c);                /* corner bit 0 max x, bit 1 max y, bit 2 max z */
 double point_tri_dist(vec3d p, const tri3d *t);
 double tri_tri_dist(const tri3d *a, const tri3d *b);   /* 0 when they cross or touch */
 int ray_tri_cross(vec3d origin, vec3d dir, const tri3d *t, double *t_out); /* 1 when the ray (t > 0) crosses */

@@ -513,10 +513,6 @@ static int edge_corner(int e, int tail) {
     return (tail ? 1 << dir : 0) | (e & 1 ? 1 << (dir + 1) % 3 : 0) | (e & 2 ? 1 << (dir + 2) % 3 : 0);
 }
 
-static vec3d corner_of(const box3d *b, int c) {
-    return v3(c & 1 ? b->max.x : b->min.x, c & 2 ? b->max.y : b->min.y, c & 4 ? b->max.z : b->min.z);
-}
-
 /* 1 when a facet crosses or touches the segment. */
 static int seg_crosses_mesh(const mesh_t *m, vec3d a, vec3d b) {
     tri3d seg = {v3(0, 0, 0), {a, b, b}};
@@ -548,12 +544,12 @@ static int64_t inf_cuts(const cube_tree *t, void (*cb)(box3d *, int *, int64_t),
                 int edges[12], ne = 0, side[8];
                 for (int c = 0; c < 8; c++) {
                     signed char *s = &in[((int64_t)(k + (c >> 2 & 1)) * cy + j + (c >> 1 & 1)) * cx + i + (c & 1)];
-                    if (*s < 0) *s = (signed char)mesh_inside(t->mesh, corner_of(&box, c));
+                    if (*s < 0) *s = (signed char)mesh_inside(t->mesh, box_corner(&box, c));
                     side[c] = *s;
                 }
                 for (int e = 0; e < 12; e++) {
                     int h = edge_corner(e, 0), l = edge_corner(e, 1);
-                    if (side[h] != side[l] && !seg_crosses_mesh(t->mesh, corner_of(&box, h), corner_of(&box, l))) edges[ne++] = e;
+                    if (side[h] != side[l] && !seg_crosses_mesh(t->mesh, box_corner(&box, h), box_corner(&box, l))) edges[ne++] = e;
                 }
                 if (!ne) continue;
                 found++;
@@ -656,7 +652,7 @@ int64_t cube_tree_report_defects(const cube_tree *t, const mesh_t *m, defect_nod
     for (int64_t s = 0, e; infos && s < nc; s = e) {
         box3d box = ct_cell_box(t, (int)ce[s].i, (int)ce[s].j, (int)ce[s].k);
         int corners = 0, n = 0;
-        for (int c = 0; c < 8; c++) corners |= mesh_inside(m, corner_of(&box, c)) << c;
+        for (int c = 0; c < 8; c++) corners |= mesh_inside(m, box_corner(&box, c)) << c;
         for (e = s; e < nc && ce[e].i == ce[s].i && ce[e].j == ce[s].j && ce[e].k == ce[s].k; e++) {
             if (e > s && !cmp_cell_edge(&ce[e], &ce[e - 1])) continue;
             const tri3d *tr = &m->tris[ce[e].f];

@@ -88,6 +88,10 @@ static double box_gap(const box3d *a, const box3d *b) {
     return sqrt(gx * gx + gy * gy + gz * gz);
 }
 
+vec3d box_corner(const box3d *b, int c) {
+    return v3(c & 1 ? b->max.x : b->min.x, c & 2 ? b->max.y : b->min.y, c & 4 ? b->max.z : b->min.z);
+}
+
 static double seg_point_dist(vec3d a, vec3d b, vec3d p) {
     vec3d ab = v_sub(b, a);
     double l = v_dot(ab, ab), t = l > 0 ? v_dot(v_sub(p, a), ab) / l : 0;

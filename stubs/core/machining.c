@@ -22,7 +22,7 @@ static cached_tris *cached_new(const mesh_t *m, const mat4d *pre, const mat4d *c
     if (pre && !box_is_empty(mb)) {
         double d = 0, q = fmin(fmin(mb->max.x - mb->min.x, mb->max.y - mb->min.y), mb->max.z - mb->min.z) / 4;
         for (int k = 0; k < 8; k++) {
-            vec3d p = v3(k & 1 ? mb->max.x : mb->min.x, k & 2 ? mb->max.y : mb->min.y, k & 4 ? mb->max.z : mb->min.z);
+            vec3d p = box_corner(mb, k);
             d = fmax(d, v_len(v_sub(mat_apply(cur, p), mat_apply(pre, p))));
         }
         n = q > 0 ? (int)fmin(ceil(d / q) + 1, 256) : 256;
@@ -40,8 +40,7 @@ static cached_tris *cached_new(const mesh_t *m, const mat4d *pre, const mat4d *c
         if (!mat_inverse(&p, &c->inverses[c->n_poses])) continue;
         c->poses[c->n_poses++] = p;
         for (int k = 0; k < 8 && !box_is_empty(mb); k++)
-            box_add(&c->box, mat_apply(&p, v3(k & 1 ? mb->max.x : mb->min.x, k & 2 ? mb->max.y : mb->min.y,
-                                               k & 4 ? mb->max.z : mb->min.z)));
+            box_add(&c->box, mat_apply(&p, box_corner(mb, k)));
     }
     return c;
 }
