@@ -1,5 +1,3 @@
-using System.Runtime.InteropServices;
-
 namespace SyraVo.Topo
 {
     /// <summary>
@@ -7,37 +5,16 @@ namespace SyraVo.Topo
     /// </summary>
     public class NativeTopoStl3d : IDisposable
     {
-        [DllImport("core.dll", EntryPoint = "stl3d__new_by_copy_array")]
-        private static extern unsafe nint stl3d__new_by_copy_array(tri3d_t* data, long size);
+        private readonly NativeStl nativeStl;
 
-        [DllImport("core.dll", EntryPoint = "stl3d__delete")]
-        private static extern void stl3d__delete(nint stl);
-
-        private nint topoStlPtr;
-
-        public nint TopoStlPtr => topoStlPtr;
-
-        public unsafe NativeTopoStl3d(Stl stl)
+        public NativeTopoStl3d(Stl stl)
         {
-            ReadOnlySpan<tri3d_t> span = CollectionsMarshal.AsSpan(stl.Tris);
-            fixed (tri3d_t* p = span)
-                topoStlPtr = stl3d__new_by_copy_array(p, span.Length);
+            nativeStl = new NativeStl(stl);
         }
 
-        /// <summary>Frees the native copy once, also from the finalizer.</summary>
-        protected virtual void Dispose(bool disposing)
-        {
-            nint p = Interlocked.Exchange(ref topoStlPtr, 0);
-            if (p != 0) stl3d__delete(p);
-        }
+        public nint TopoStlPtr => nativeStl.StlPtr;
 
-        ~NativeTopoStl3d() => Dispose(false);
-
-        public void Dispose()
-        {
-            Dispose(true);
-            GC.SuppressFinalize(this);
-        }
+        public void Dispose() => nativeStl.Dispose();
     }
 
     /// <summary>
