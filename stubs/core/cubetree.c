@@ -70,13 +70,14 @@ static double cv(vec3d v, int a) { return a == 0 ? v.x : a == 1 ? v.y : v.z; }
 static void face_tris(const cube_tree *t, int i, int j, int k, int d, tri3d *out) {
     static const int uv[4][2] = {{0, 0}, {1, 0}, {1, 1}, {0, 1}};
     int axis = d >> 1, side = d & 1, b = (axis + 1) % 3, c = (axis + 2) % 3;
-    vec3d lo = ct_cell_box(t, i, j, k).min, q[4], n = v3(0, 0, 0);
+    box3d cb = ct_cell_box(t, i, j, k); /* corners from grid indices, bit-equal with the neighbours' */
+    vec3d q[4], n = v3(0, 0, 0);
     for (int m = 0; m < 4; m++) {
         int s = side ? m : (4 - m) & 3;
-        q[m] = lo;
-        *vc(&q[m], axis) += side * t->width;
-        *vc(&q[m], b) += uv[s][0] * t->width;
-        *vc(&q[m], c) += uv[s][1] * t->width;
+        q[m] = cb.min;
+        if (side) *vc(&q[m], axis) = *vc(&cb.max, axis);
+        if (uv[s][0]) *vc(&q[m], b) = *vc(&cb.max, b);
+        if (uv[s][1]) *vc(&q[m], c) = *vc(&cb.max, c);
     }
     *vc(&n, axis) = side ? 1 : -1;
     tri3d a = {n, {q[0], q[1], q[2]}}, e = {n, {q[0], q[2], q[3]}};

@@ -46,6 +46,19 @@ public class CubeTreeBuildTests
     }
 
     [Fact]
+    public void ATreeRebuiltFromAnotherTreesSurfaceHasNoDefectsAndTheSameFacets()
+    {
+        using var first = CubeTree.NewWithDefectInfos(new Stl(new box3d_t(1.1, -0.7, 2, 2.35, 0.1, 2.55)), 0.1, CancellationToken.None, null).CubeTree;
+        var surface = first.ToStl();
+        var (second, defects) = CubeTree.NewWithDefectInfos(surface, 0.1, CancellationToken.None, null);
+        using (second)
+        {
+            Assert.Empty(defects);
+            Assert.Equal(surface.Tris.Count, second.GetTris().Count);
+        }
+    }
+
+    [Fact]
     public void OpenMeshGivesCellDefectNodesHoldingTheOpenEdgesAndCallsOnDefectForEach()
     {
         var missing = new Stl(box3d_t.UnitBox).Tris[0];
