@@ -12,7 +12,34 @@ static pthread_mutex_t g_sweep_lock = PTHREAD_MUTEX_INITIALIZER;
 
 /* ---- cached tris ---- */
 
-/* n poses interpolated element-wise from pre to cur (n 1: cur only). */
+/* The rigid pose a fraction s of the way from pre to cur: the translation moves linearly, and the rotation
+   turns about the axis of the relative rotation from pre to cur by s of its angle. */
+static mat4d pose_between(const mat4d *pre, const mat4d *cur, double s) {
+    mat4d ip, r, p = *cur;
+    if (s >= 1 || !mat_inverse(pre, &ip)) return p;
+    r = mat_mul(&ip, cur);
+    const double *m = r.m;
+    vec3d a = v3(m[6] - m[9], m[8] - m[2], m[1] - m[4]); /* 2 sin(angle) axis */
+    double c = (m[0] + m[5] + m[10] - 1) / 2, angle = atan2(v_len(a) / 2, c);
+    if (c < 0) { /* towards a half turn the axis comes from the symmetric part, signed as the skew part says */
+        int i = m[0] >= m[5] && m[0] >= m[10] ? 0 : m[5] >= m[10] ? 1 : 2;
+        vec3d u = v3(m[4 * i] + m[i], m[4 * i + 1] + m[4 + i], m[4 * i + 2] + m[8 + i]);
+        *(i == 0 ? &u.x : i == 1 ? &u.y : &u.z) -= 2 * c;
+        a = v_dot(u, a) < 0 ? v_scale(u, -1) : u;
+    }
+    double l = v_len(a), t = angle * s, co = cos(t), si = sin(t);
+    if (l > 0) a = v_scale(a, 1 / l);
+    mat4d q = mat_identity(); /* about a by t, transposed for row vectors */
+    double x = a.x, y = a.y, z = a.z, k = 1 - co;
+    q.m[0] = k * x * x + co, q.m[1] = k * x * y + si * z, q.m[2] = k * x * z - si * y;
+    q.m[4] = k * x * y - si * z, q.m[5] = k * y * y + co, q.m[6] = k * y * z + si * x;
+    q.m[8] = k * x * z + si * y, q.m[9] = k * y * z - si * x, q.m[10] = k * z * z + co;
+    p = mat_mul(pre, &q);
+    for (int e = 12; e < 15; e++) p.m[e] = pre->m[e] + (cur->m[e] - pre->m[e]) * s;
+    return p;
+}
+
+/* n rigid poses from pre to cur (n 1: cur only). */
 static cached_tris *cached_new(const mesh_t *m, const mat4d *pre, const mat4d *cur) {
     if (!m || !cur) return NULL;
     cached_tris *c = calloc(1, sizeof *c);
@@ -35,8 +62,7 @@ static cached_tris *cached_new(const mesh_t *m, const mat4d *pre, const mat4d *c
     if (!c->mesh || !c->poses || !c->inverses) { mesh_free(c->mesh); free(c->poses); free(c->inverses); free(c); return NULL; }
     for (int i = 0; i < n; i++) {
         double s = n > 1 ? (double)i / (n - 1) : 1;
-        mat4d p;
-        for (int e = 0; e < 16; e++) p.m[e] = n > 1 ? pre->m[e] + (cur->m[e] - pre->m[e]) * s : cur->m[e];
+        mat4d p = n > 1 ? pose_between(pre, cur, s) : *cur;
         if (!mat_inverse(&p, &c->inverses[c->n_poses])) continue;
         c->poses[c->n_poses++] = p;
         for (int k = 0; k < 8 && !box_is_empty(mb); k++)

@@ -48,6 +48,17 @@ public class SweptableTests
     }
 
     [Fact]
+    public void ARotatingSweepTurnsTheMeshRatherThanShrinkingIt()
+    {
+        using var s = new Sweptable(new Stl(box3d_t.UnitBox), 1e-3);
+        using var turned = s.Sweep(mat4d_t.Idt, new mat4d_t(new AxisAngle4d(new vec3d_t(0, 0, 1), Math.PI / 2)));
+        var box = BoxOf(turned!);
+        // The far corner (1, 1, 0) passes through (0, sqrt 2, 0) half way.
+        Assert.InRange(box.Max.y, Math.Sqrt(2) - 0.02, Math.Sqrt(2) + 1e-9);
+        Assert.Equal(-1, box.Min.x, 1e-9);
+    }
+
+    [Fact]
     public void GetSweptableRebuildsTheTopologyMeshOnlyForANewTolerance()
     {
         using var s = new Sweptable(new Stl(box3d_t.UnitBox), 1e-3);
