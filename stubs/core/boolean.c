@@ -28,17 +28,12 @@ static void add_face(bool_result *r, const cube_tree *t, int i, int j, int k, in
         if (!p) return;
         r->pts = p, r->cap = cap;
     }
-    double w = t->width, lo[3] = {t->origin.x + i * w, t->origin.y + j * w, t->origin.z + k * w};
-    int a = (axis + 1) % 3, b = (axis + 2) % 3;
-    static const int uv[4][2] = {{0, 0}, {1, 0}, {1, 1}, {0, 1}};
+    vec3d c[4];
+    ct_face_corners(t, i, j, k, axis, side > 0, c);
     double *q = r->pts + (size_t)r->n * 12;
-    for (int c = 0; c < 4; c++, q += 3) {
-        q[axis] = lo[axis] + (side > 0 ? w : 0);
-        q[a] = lo[a] + uv[c][0] * w;
-        q[b] = lo[b] + uv[c][1] * w;
-    }
+    for (int m = 0; m < 4; m++, q += 3) q[0] = c[m].x, q[1] = c[m].y, q[2] = c[m].z;
     r->n++;
-    r->area += w * w;
+    r->area += t->width * t->width;
 }
 
 /* Clears (add 0) the solid cells or fills (add 1) the empty cells inside the operand. */

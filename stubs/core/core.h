@@ -36,6 +36,8 @@ vec3d v_scale(vec3d a, double s);
 double v_dot(vec3d a, vec3d b);
 vec3d v_cross(vec3d a, vec3d b);
 double v_len(vec3d a);
+double *v_at(vec3d *v, int a);                          /* component a: 0 x, 1 y, 2 z */
+int cmp_double(const void *a, const void *b);           /* ascending, for qsort */
 mat4d mat_identity(void);
 vec3d mat_apply(const mat4d *m, vec3d p);              /* point: [x y z 1] * M */
 mat4d mat_mul(const mat4d *a, const mat4d *b);         /* a applied first, then b */
@@ -109,6 +111,9 @@ static inline int64_t ct_index(const cube_tree *t, int i, int j, int k) {
 }
 box3d ct_cell_box(const cube_tree *t, int i, int j, int k);
 vec3d ct_cell_center(const cube_tree *t, int i, int j, int k);
+/* The corners of the cell's face across axis (side 1: the max side), in the order (0,0) (1,0) (1,1) (0,1)
+   of the next two axes; each from the grid index, so that neighbouring faces share bit-equal corners. */
+void ct_face_corners(const cube_tree *t, int i, int j, int k, int axis, int side, vec3d q[4]);
 /* The faces between solid and empty cells (two outward facets each); NULL-safe, caller frees. */
 mesh_t *cube_tree_surface_mesh(const cube_tree *t);
 /* Grows the grid (same width, cells stay aligned) to cover box; keeps attachments. */

@@ -63,23 +63,27 @@ vec3d ct_cell_center(const cube_tree *t, int i, int j, int k) {
     return v3(t->origin.x + (i + 0.5) * w, t->origin.y + (j + 0.5) * w, t->origin.z + (k + 0.5) * w);
 }
 
-static double *vc(vec3d *v, int a) { return a == 0 ? &v->x : a == 1 ? &v->y : &v->z; }
 static double cv(vec3d v, int a) { return a == 0 ? v.x : a == 1 ? v.y : v.z; }
+
+void ct_face_corners(const cube_tree *t, int i, int j, int k, int axis, int side, vec3d q[4]) {
+    static const int uv[4][2] = {{0, 0}, {1, 0}, {1, 1}, {0, 1}};
+    int b = (axis + 1) % 3, c = (axis + 2) % 3;
+    box3d cb = ct_cell_box(t, i, j, k);
+    for (int m = 0; m < 4; m++) {
+        q[m] = cb.min;
+        if (side) *v_at(&q[m], axis) = *v_at(&cb.max, axis);
+        if (uv[m][0]) *v_at(&q[m], b) = *v_at(&cb.max, b);
+        if (uv[m][1]) *v_at(&q[m], c) = *v_at(&cb.max, c);
+    }
+}
 
 /* The two outward, counter-clockwise facets of face d (axis d >> 1, max side when d & 1) of a cell. */
 static void face_tris(const cube_tree *t, int i, int j, int k, int d, tri3d *out) {
-    static const int uv[4][2] = {{0, 0}, {1, 0}, {1, 1}, {0, 1}};
-    int axis = d >> 1, side = d & 1, b = (axis + 1) % 3, c = (axis + 2) % 3;
-    box3d cb = ct_cell_box(t, i, j, k); /* corners from grid indices, bit-equal with the neighbours' */
-    vec3d q[4], n = v3(0, 0, 0);
-    for (int m = 0; m < 4; m++) {
-        int s = side ? m : (4 - m) & 3;
-        q[m] = cb.min;
-        if (side) *vc(&q[m], axis) = *vc(&cb.max, axis);
-        if (uv[s][0]) *vc(&q[m], b) = *vc(&cb.max, b);
-        if (uv[s][1]) *vc(&q[m], c) = *vc(&cb.max, c);
-    }
-    *vc(&n, axis) = side ? 1 : -1;
+    int axis = d >> 1, side = d & 1;
+    vec3d c[4], q[4], n = v3(0, 0, 0);
+    ct_face_corners(t, i, j, k, axis, side, c);
+    for (int m = 0; m < 4; m++) q[m] = c[side ? m : (4 - m) & 3];
+    *v_at(&n, axis) = side ? 1 : -1;
     tri3d a = {n, {q[0], q[1], q[2]}}, e = {n, {q[0], q[2], q[3]}};
     out[0] = a, out[1] = e;
 }
@@ -127,11 +131,6 @@ static void grid_for(const box3d *box, double preferred, double *w_out, int n_ou
     }
     *w_out = w;
     for (int a = 0; a < 3; a++) n_out[a] = (int)n[a];
-}
-
-static int cmp_double(const void *a, const void *b) {
-    double x = *(const double *)a, y = *(const double *)b;
-    return (x > y) - (x < y);
 }
 
 /* z of the crossing of the vertical line (x, y) with the facet's projection; 0 when it misses. */

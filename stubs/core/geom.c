@@ -15,6 +15,12 @@ vec3d v_scale(vec3d a, double s) { return v3(a.x * s, a.y * s, a.z * s); }
 double v_dot(vec3d a, vec3d b) { return a.x * b.x + a.y * b.y + a.z * b.z; }
 vec3d v_cross(vec3d a, vec3d b) { return v3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x); }
 double v_len(vec3d a) { return sqrt(v_dot(a, a)); }
+double *v_at(vec3d *v, int a) { return a == 0 ? &v->x : a == 1 ? &v->y : &v->z; }
+
+int cmp_double(const void *a, const void *b) {
+    double x = *(const double *)a, y = *(const double *)b;
+    return (x > y) - (x < y);
+}
 
 mat4d mat_identity(void) {
     mat4d r = {{0}};

@@ -24,7 +24,7 @@ static mat4d pose_between(const mat4d *pre, const mat4d *cur, double s) {
     if (c < 0) { /* towards a half turn the axis comes from the symmetric part, signed as the skew part says */
         int i = m[0] >= m[5] && m[0] >= m[10] ? 0 : m[5] >= m[10] ? 1 : 2;
         vec3d u = v3(m[4 * i] + m[i], m[4 * i + 1] + m[4 + i], m[4 * i + 2] + m[8 + i]);
-        *(i == 0 ? &u.x : i == 1 ? &u.y : &u.z) -= 2 * c;
+        *v_at(&u, i) -= 2 * c;
         a = v_dot(u, a) < 0 ? v_scale(u, -1) : u;
     }
     double l = v_len(a), t = angle * s, co = cos(t), si = sin(t);
@@ -176,11 +176,6 @@ static double apt_radius(const apt *a, double mz, double mr, double nz, double n
     if (z <= nz) return sqrt(a->rc * a->rc - (snapped - z) * (snapped - z)) + a->rr;
     if (z <= a->flute * (1 + 1e-9)) return nr + (z - nz) * tan(a->beta);
     return 0;
-}
-
-static int cmp_double(const void *x, const void *y) {
-    double a = *(const double *)x, b = *(const double *)y;
-    return (a > b) - (a < b);
 }
 
 EXPORT stick_convex *stick_convex__new(apt *a) {
