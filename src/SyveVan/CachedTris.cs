@@ -57,7 +57,7 @@ namespace SyveVan
 
 
         /// <summary>
-        /// ForceLinear uses only the 3wfr mesh and ForceNonLinear only the 3d mesh, while Auto
+        /// ForceLinear and ForceNonLinear use only the 3wfr mesh, while Auto
         /// passes both and lets the native side take the linear fast path. A mode outside these
         /// three leaves the pointer at zero.
         /// </summary>
@@ -70,7 +70,7 @@ namespace SyveVan
                     CachedTrisPtr = new_linear_sweeping_cached_tris(tstlfr.TopoStlPtr, ref pre, ref cur, fractionTolerance);
                     break;
                 case SweepingMode.ForceNonLinear:
-                    CachedTrisPtr = new_nonlinear_sweeping_cached_tris(tstl.TopoStlPtr, ref pre, ref cur, fractionTolerance);
+                    CachedTrisPtr = new_nonlinear_sweeping_cached_tris(tstlfr.TopoStlPtr, ref pre, ref cur, fractionTolerance);
                     break;
                 case SweepingMode.Auto:
                     CachedTrisPtr = new_sweeping_cached_tris(tstl.TopoStlPtr, tstlfr.TopoStlPtr, ref pre, ref cur, fractionTolerance, allowLinearFastpath: true);
