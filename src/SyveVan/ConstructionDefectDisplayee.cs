@@ -73,14 +73,16 @@ public class ConstructionDefectDisplayee : IDisplayee, IExpandToBox3d, IDisposab
 
 			localShareGroupGeneration = DispEngine.ShareGroupGeneration;
 			// A drawing belongs to one GPU share group, so a changed ShareGroupGeneration forces
-			// the box drawing to be rebuilt even when it already exists.
+			// the box and wire drawings to be rebuilt even when they already exist.
 			if (boxesDrawing == null || shareGroupGeneration != localShareGroupGeneration) {
 				boxesDrawing?.Dispose();
 				boxesDrawing = defectBoxes.ToLineDraw(true);
+				foreach (var curDraw in wireDrawings ?? []) { curDraw.Dispose(); }
+				wireDrawings = null;
 				shareGroupGeneration = localShareGroupGeneration;
 			}
 
-			// Wire drawings and both picking-id arrays are built together, once; wirePicks and
+			// Wire drawings and both picking-id arrays are built together; wirePicks and
 			// boxPicks are non-null here because defectBoxes is non-null only when the constructor
 			// filled all three.
 			if (wireDrawings == null) {
@@ -89,47 +91,46 @@ public class ConstructionDefectDisplayee : IDisplayee, IExpandToBox3d, IDisposab
 				boxPickingIds = boxPicks!.Select(x => x.PickingID).ToArray();
 			}
 
-			// Copies are taken inside the lock so the drawing below runs unlocked, without
-			// blocking Dispose for the whole frame.
+			// Copies are taken inside the lock, and the drawing below also runs under it, so Dispose
+			// cannot release the drawings while they are shown.
 			defBoxesDraw = boxesDrawing;
 			defTrisDraw = wireDrawings;
 			defTrisDraw_pickingID = wirePickingIds!;
 			selDefBoxesCube = defectBoxes;
 			selDefBoxesCube_pickingID = boxPickingIds!;
-		}
-
-		using (new RgbSwap(bind, new(1, 1, 0))) {
-			const double DefTriLineWidth = 2;
-			using (new LineWidthSwap(DefTriLineWidth)) {
-				// defTrisDraw and its picking ids come from the same wirePicks in the same order,
-				// so index i matches one triangle edge with its pick.
-				for (int i = 0; i < defTrisDraw.Length; ++i) {
-					bind.PickID = defTrisDraw_pickingID[i];
-					defTrisDraw[i].Display(bind);
+			using (new RgbSwap(bind, new(1, 1, 0))) {
+				const double DefTriLineWidth = 2;
+				using (new LineWidthSwap(DefTriLineWidth)) {
+					// defTrisDraw and its picking ids come from the same wirePicks in the same order,
+					// so index i matches one triangle edge with its pick.
+					for (int i = 0; i < defTrisDraw.Length; ++i) {
+						bind.PickID = defTrisDraw_pickingID[i];
+						defTrisDraw[i].Display(bind);
+					}
+					// PickID is reset so later drawing by other displayees is not reported as this
+					// defect.
+					bind.PickID = 0;
 				}
-				// PickID is reset so later drawing by other displayees is not reported as this
-				// defect.
+			}
+			using (new RgbSwap(bind, new vec3d_t(1, 0, 1))) {
+				const double SelDefBoxLineWidth = 1;
+				using (new LineWidthSwap(SelDefBoxLineWidth)) {
+					defBoxesDraw.Display(bind);
+				}
+
+				const double CubicalFlagSize = 16;
+				// selDefBoxesCube and its picking ids both follow the order of the shown defect nodes,
+				// so index i pairs a box with its BoxDefectPick.
+				for (int i = 0; i < selDefBoxesCube.Count; ++i) {
+					bind.PickID = selDefBoxesCube_pickingID[i];
+					// The marker is drawn at the box center with a fixed flag size; Pop must match
+					// this push or later model transforms are offset.
+					bind.ModelMatStack.PushMul(new mat4d_t(selDefBoxesCube[i].Center));
+					CubicalFlagDrawing.StaticDisplay(bind, CubicalFlagSize);
+					bind.ModelMatStack.Pop();
+				}
 				bind.PickID = 0;
 			}
-		}
-		using (new RgbSwap(bind, new vec3d_t(1, 0, 1))) {
-			const double SelDefBoxLineWidth = 1;
-			using (new LineWidthSwap(SelDefBoxLineWidth)) {
-				defBoxesDraw.Display(bind);
-			}
-
-			const double CubicalFlagSize = 16;
-			// selDefBoxesCube and its picking ids both follow the order of the shown defect nodes,
-			// so index i pairs a box with its BoxDefectPick.
-			for (int i = 0; i < selDefBoxesCube.Count; ++i) {
-				bind.PickID = selDefBoxesCube_pickingID[i];
-				// The marker is drawn at the box center with a fixed flag size; Pop must match
-				// this push or later model transforms are offset.
-				bind.ModelMatStack.PushMul(new mat4d_t(selDefBoxesCube[i].Center));
-				CubicalFlagDrawing.StaticDisplay(bind, CubicalFlagSize);
-				bind.ModelMatStack.Pop();
-			}
-			bind.PickID = 0;
 		}
 	}
 

@@ -98,26 +98,26 @@ public class InfDefectDisplayee : IDisplayee, IExpandToBox3d, IDisposable
                 this.defectFaceDrawing = Box3dDispUtil.ToLineDraw(DefectBoxes, true);
                 builtShareGroupGeneration = currentGen;
             }
-            // Local copies are taken under the lock so drawing can proceed outside it; a
-            // concurrent Dispose can still dispose these instances.
+            // Local copies are taken under the lock, and the drawing below also runs under it, so
+            // a concurrent Dispose cannot dispose these instances while they are shown.
             edgeDrawing = this.defectEdgeDrawing;
             faceDrawing = this.defectFaceDrawing;
             defectBoxes = DefectBoxes;
-        }
-        // 欠陥の辺を赤で描く．
-        using (new RgbSwap(bind, new vec3d_t(1, 0, 0)))
-        using (new LineWidthSwap(2.0)) {
-            edgeDrawing.Display(bind);
-        }
-        // 欠陥ボックスを紫で描き，中心に旗を立てる．
-        using (new RgbSwap(bind, new vec3d_t(1, 0, 1))) {
-            using (new LineWidthSwap(1.0)) {
-                faceDrawing.Display(bind);
+            // 欠陥の辺を赤で描く．
+            using (new RgbSwap(bind, new vec3d_t(1, 0, 0)))
+            using (new LineWidthSwap(2.0)) {
+                edgeDrawing.Display(bind);
             }
-            foreach (var box in defectBoxes) {
-                bind.ModelMatStack.PushMul(new mat4d_t(box.Center));
-                CubicalFlagDrawing.StaticDisplay(bind, 16.0);
-                bind.ModelMatStack.Pop();
+            // 欠陥ボックスを紫で描き，中心に旗を立てる．
+            using (new RgbSwap(bind, new vec3d_t(1, 0, 1))) {
+                using (new LineWidthSwap(1.0)) {
+                    faceDrawing.Display(bind);
+                }
+                foreach (var box in defectBoxes) {
+                    bind.ModelMatStack.PushMul(new mat4d_t(box.Center));
+                    CubicalFlagDrawing.StaticDisplay(bind, 16.0);
+                    bind.ModelMatStack.Pop();
+                }
             }
         }
     }
@@ -133,7 +133,7 @@ public class InfDefectDisplayee : IDisplayee, IExpandToBox3d, IDisposable
 
     /// <summary>
     /// Runs under the same lock as Display so drawings are not disposed while they are being
-    /// rebuilt.
+    /// rebuilt or drawn.
     /// </summary>
     protected virtual void Dispose(bool disposing)
     {

@@ -133,6 +133,8 @@ public class DefectDisplayeeTests
         d.Display(bind);
         Assert.NotSame(faces.Data, bind.Drawn[15].Data);
         Assert.Equal(faces.Data, bind.Drawn[15].Data!);
+        Assert.NotSame(wires[0].Data, bind.Drawn[12].Data);
+        Assert.Equal(wires[0].Data, bind.Drawn[12].Data!);
 
         d.Dispose();
         d.Display(bind);
