@@ -140,6 +140,8 @@ public class Substraction : IWriteBin, IExpandToBox3d, IDisplayee
 
     public void Display(Bind bind)
     {
+        // An untouched result read from binary has no contour list, so there is nothing to draw.
+        if (ContactContours == null) return;
         DrawContours(ContactContours, bind);
     }
 

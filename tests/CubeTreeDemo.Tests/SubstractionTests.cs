@@ -34,6 +34,9 @@ public class SubstractionTests
         Assert.Equal(stream.Length, stream.Position);
         Assert.Equal((7, touched, 2.5), (back.StepIndex, back.IsTouched, back.ContactContoursArea));
         Assert.Equal(touched ? Contours() : null, back.ContactContours);
+        var bind = new Bind();
+        back.Display(bind);
+        Assert.Equal(touched ? 1 : 0, bind.Drawn.Count);
     }
 
     [Fact]
