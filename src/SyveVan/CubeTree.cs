@@ -553,6 +553,7 @@ public static string LicenseText() {
 readonly SafeCoreHandle bind_;
 readonly CubeTreeRebindStats? rebindStats;
 [ThreadStatic] static int tls_holds;
+readonly ThreadLocal<int> frame_holds = new();
 bool is_disposed = false;
 static readonly object _bg_disposal_lock = new object();
 static Task _bg_disposal = Task.CompletedTask;
@@ -574,17 +575,18 @@ internal SafeCoreHandle GetGate() {
 }
 
 /// <summary>
-/// Enters the native read gate for this tree. tls_holds is thread-static and counts nested frames
-/// on the current thread. Only the outermost EnterFrame calls EnterRead, and inner calls just
-/// increment the count. This is why Diff can call CleanDispCachee while already inside a frame.
-/// Returns false when disposed, when there is no gate, or when EnterRead yields zero. Every true
-/// result must be paired with exactly one ExitFrame.
+/// Enters the native read gate for this tree. frame_holds counts this tree's nested frames on the
+/// current thread, and the thread-static tls_holds counts the frames of all trees on it. Only the
+/// outermost EnterFrame of this tree calls EnterRead, and inner calls just increment the counts.
+/// This is why Diff can call CleanDispCachee while already inside a frame. Returns false when
+/// disposed, when there is no gate, or when EnterRead yields zero. Every true result must be paired
+/// with exactly one ExitFrame.
 /// </summary>
 internal bool EnterFrame() {
     if (is_disposed || bind_ is null) return false;
-    if (tls_holds > 0) { tls_holds++; return true; }
+    if (frame_holds.Value > 0) { frame_holds.Value++; tls_holds++; return true; }
     if (CubeTreeGateNative.EnterRead(bind_) == IntPtr.Zero) return false;
-    tls_holds = 1;
+    frame_holds.Value = 1; tls_holds++;
     return true;
 }
 
@@ -593,7 +595,8 @@ internal bool EnterFrame() {
 /// run after an EnterFrame that returned true, or the count goes out of step with the gate.
 /// </summary>
 internal void ExitFrame() {
-    if (--tls_holds == 0) CubeTreeGateNative.ExitRead(bind_);
+    tls_holds--;
+    if (--frame_holds.Value == 0) CubeTreeGateNative.ExitRead(bind_);
 }
 
 /// <summary>
@@ -1135,12 +1138,13 @@ static long __get_rendering_cap() => (long)cbtr__get_rendering_cap();
 /// Converts between megabytes and the native byte counts, for example 64 becomes 67108864 bytes.
 /// Reads divide with integer division and truncate, so 1.5 MB of use reads as 1.
 /// </summary>
-public static long TrisCacheMb { get => __tris_cache_get() / (1024*1024); set => __tris_cache_set_cap(value * 1024 * 1024); }
+public static long TrisCacheMb { get => __tris_cache_get() / (1024*1024); set { tris_cache_cap_mb = value; __tris_cache_set_cap(value * 1024 * 1024); } }
+static long tris_cache_cap_mb;
 /// <summary>
 /// Splits a total with integer division: 800 becomes 500 tris and 300 display. A remainder is lost,
 /// so 1001 becomes 625 + 375 = 1000 when read back.
 /// </summary>
-public static long TotalCacheMb { get => TrisCacheMb + DispCacheMb; set { TrisCacheMb = value * 5 / 8; DispCacheMb = value * 3 / 8; } }
+public static long TotalCacheMb { get => tris_cache_cap_mb + DispCacheMb; set { TrisCacheMb = value * 5 / 8; DispCacheMb = value * 3 / 8; } }
 public static long DispCacheMb { get => __get_rendering_cap() / (1024*1024); set => __set_rendering_cap(value * 1024 * 1024); }
 
 public void CleanDispCachee() {

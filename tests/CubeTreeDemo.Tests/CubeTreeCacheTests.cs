@@ -20,7 +20,7 @@ public class CubeTreeCacheTests
             Assert.Equal(0, CubeTree.TrisCacheMb);
             CubeTree.TotalCacheMb = 4;
             tree.GetTris();
-            Assert.Equal((1, 1, 2), (CubeTree.TrisCacheMb, CubeTree.DispCacheMb, CubeTree.TotalCacheMb));
+            Assert.Equal((1, 1, 3), (CubeTree.TrisCacheMb, CubeTree.DispCacheMb, CubeTree.TotalCacheMb));
             CubeTree.TotalCacheMb = 1001;
             Assert.Equal(375, CubeTree.DispCacheMb);
             CubeTree.TrisCacheMb = 1;

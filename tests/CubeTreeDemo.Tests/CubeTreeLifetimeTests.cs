@@ -12,6 +12,9 @@ public class CubeTreeLifetimeTests
     public void DisposeWaitsAsAWriterForAReaderOnAnotherThread()
     {
         var tree = CbtrKit.Tree();
+        using var other = CbtrKit.Tree();
+        // Inside another tree's frame, this tree's frame still takes its own gate.
+        Assert.True(other.EnterFrame());
         Assert.True(tree.EnterFrame());
         Task disposing;
         try
@@ -21,7 +24,7 @@ public class CubeTreeLifetimeTests
             Assert.False(tree.IsDisposed);
             Assert.Equal(192, tree.GetTris().Count);
         }
-        finally { tree.ExitFrame(); }
+        finally { tree.ExitFrame(); other.ExitFrame(); }
         Assert.True(disposing.Wait(5000));
         Assert.True(tree.IsDisposed);
         Assert.Equal(0, tree.NativeGateWritersWaiting);
