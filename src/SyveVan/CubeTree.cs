@@ -214,12 +214,12 @@ static extern void cube_tree__reset_attachments_by_attachment_priority(IntPtr cS
 static void test_native_call() {
     var cube_tree = new CubeTree(new Stl(box3d_t.UnitBox), defaultPreferredGridWidth
                , CancellationToken.None, null);
-    var buffered_tris = new CbtrPickable();
-    buffered_tris.Rgb = new vec3d_t(1, 0, 0);
-    cube_tree.UpdateAttach(buffered_tris);
+    var attachment = new CbtrPickable();
+    attachment.Rgb = new vec3d_t(1, 0, 0);
+    cube_tree.UpdateAttach(attachment);
     double[] rgb_tris_array = cube_tree.GetRgbTrisNativeArray(0);
     cube_tree.Dispose();
-    buffered_tris.Dispose();
+    attachment.Dispose();
     // Expands each 15-double record into 27 doubles, made of three 9-double vertex records. Each
     // vertex record repeats source values 0 to 5 and then appends one vertex. For example,
     // triangle 1 reads source 15 to 29 and writes destination 27 to 53.
@@ -301,11 +301,11 @@ public static void TestDiff(out CubeTree cubeTree_, out NativeStl idealGeom_) {
 
 public static CubeTree TestIO() {
     var cbtrFile = "Cyliner.scunacbtr";
-    var go = new CubeTree(
+    var cube_tree = new CubeTree(
         Cylindroid.UnitCylinder.GenStl(default), 0.001, CancellationToken.None, null);
-    go.RebuildAttach(new UnhighlightablePickable());
-    go.WriteFile(cbtrFile);
-    go.Dispose();
+    cube_tree.RebuildAttach(new UnhighlightablePickable());
+    cube_tree.WriteFile(cbtrFile);
+    cube_tree.Dispose();
     return new CubeTree(cbtrFile);
 }
 /// <summary>
@@ -519,8 +519,8 @@ public CubeTree(string file, ReadOnlySpan<IntPtr> nodeAttachKeys
 
 public CubeTreeRebindStats? RebindStats => this.rebindStats;
 
-CubeTree(IntPtr centerNativePtr) {
-    this.CubetreePtr = centerNativePtr;
+CubeTree(IntPtr cubeTreePtr) {
+    this.CubetreePtr = cubeTreePtr;
     this.bind_ = FetchBind();
 }
 
@@ -1085,7 +1085,7 @@ public unsafe bool TryGetInfEdgeCutsInfo(out List<InfNodeInfo> nodes) {
             // Copies infEdgeCount ints out of the native buffer during the callback, since the
             // buffer is only read there.
             for (long i = 0; i < infEdgeCount; ++i) {
-                int* inf_edge_index = (int*)(infEdgeIndices) + i;
+                int* inf_edge_index = infEdgeIndices + i;
                 infNode.InfEdgeIndices.Add(*inf_edge_index);
             }
             node_list.Add(infNode);
@@ -1114,19 +1114,19 @@ public static unsafe (CubeTree CubeTree, List<DefectNodeInfo> DefectNodes) NewWi
     // The lambda is converted to a delegate that lives for this synchronous call only. On
     // cancellation the native tree is deleted and OperationCanceledException is thrown, but the
     // defect list gathered so far is dropped.
-    var o = cube_tree__new_with_defect_infos(stl.StlPtr, preferredGridWidth, stop_token_kit.StopTokenPtr,
-        progress_monitor, (box_p, level_p, triWireInfos, triWireInfoCount) => {
+    var cube_tree_p = cube_tree__new_with_defect_infos(stl.StlPtr, preferredGridWidth, stop_token_kit.StopTokenPtr,
+        progress_monitor, (box_p, level, triWireInfos, triWireInfoCount) => {
             var defectNode = ToDefectNodeInfo(
-                box_p, level_p, triWireInfos, triWireInfoCount);
+                box_p, level, triWireInfos, triWireInfoCount);
             defectNodes.Add(defectNode);
             onDefect?.Invoke(defectNode);
         });
     if (token.IsCancellationRequested) {
-        cube_tree__delete(o);
+        cube_tree__delete(cube_tree_p);
         token.ThrowIfCancellationRequested();
     }
     // The wrapping constructor creates the gate for the native pointer that was returned.
-    return (new CubeTree(o), defectNodes);
+    return (new CubeTree(cube_tree_p), defectNodes);
 }
 static void __cube_tris_cache_clear() => cbtr__clear_cube_tris_cache_buf();
 static void __tris_cache_set_cap(long v) => cbtr__set_tris_cache_cap_bytes((ulong)v);
@@ -1181,7 +1181,6 @@ public unsafe ConcurrentBag<SyveVan.DiffAttachment> Diff(
     if (!EnterFrame()) return diff_attachment_list;
     try {
         var update_line_progress = new __update_line_progress(messageProgress, 0d);
-        var stat_slot = default(DiffStats);
         using var stop_token_kit = token.CanBeCanceled ? StopTokenUtil.GenStopTokenKit(token) : null;
         // For each compared node, the callback creates a DiffAttachment coloured by the range rule
         // and attaches it to that node. With no cancelable token, a zero stop token is passed.
@@ -1195,8 +1194,7 @@ public unsafe ConcurrentBag<SyveVan.DiffAttachment> Diff(
             }, null,
             new NativeProgresses.report_progress_func_t(update_line_progress.Progress),
             stop_token_kit is null ? IntPtr.Zero : stop_token_kit.StopTokenPtr,
-            ref stat_slot);
-        stats = stat_slot;
+            ref stats);
         // Status 1 means no geometry engine. The attachments gathered so far are returned without
         // the priority reset and the cache clean, and they are not a valid comparison.
         if (status == diffStatusNoGeomEngine) {
@@ -1244,10 +1242,10 @@ public struct DiffStats {
 #pragma warning restore 0649
 }
 
-[DllImport("core.dll", EntryPoint = nameof(geom_compare_wires_stoppable))]
+[DllImport(hi_core_dll_name, EntryPoint = nameof(geom_compare_wires_stoppable))]
 unsafe static extern int geom_compare_wires_stoppable(
-    IntPtr t_this, IntPtr _ideal_stl_, double diff_extension,
-    diff_response_func_t response_func, void* dus_response_plus_arg, NativeProgresses.report_progress_func_t progress_func,
+    IntPtr t_this, IntPtr ideal_stl, double diff_extension,
+    diff_response_func_t response_func, void* response_plus_arg, NativeProgresses.report_progress_func_t progress_func,
     IntPtr stop_token, ref DiffStats stats_opt
     );
 
