@@ -15,20 +15,20 @@ internal static class NativeMethods
     [DllImport("core.dll", EntryPoint = "machining_geom_step__run")]
     internal static extern int GeomStepRun(
         in GeomStepRequest request,
-        double[] p1,
-        double[] p2,
-        int p3,
-        double[] p4,
-        int p5,
-        out GeomStepAnswer p6);
+        double[] zKeys,
+        double[] zDzs,
+        int zKeyCount,
+        double[] zrZ,
+        int zrZCount,
+        out GeomStepAnswer answer);
 
-    /// <summary>Copies one block of a products bundle into <c>p2</c>. The return value
+    /// <summary>Copies one block of a products bundle into <c>dst</c>. The return value
     /// is the number of bytes copied.</summary>
     [DllImport("core.dll", EntryPoint = "machining_geom_step__get_bytes")]
-    internal static extern int GeomStepGetBytes(nint p0, int p1, [Out] byte[] p2, int p3);
+    internal static extern int GeomStepGetBytes(nint products, int kind, [Out] byte[] dst, int size);
 
     [DllImport("core.dll", EntryPoint = "machining_geom_step__delete")]
-    internal static extern void GeomStepDelete(nint p0);
+    internal static extern void GeomStepDelete(nint products);
 
     /// <summary>
     /// Runs once before the first native call and checks that the managed layouts match the native
@@ -39,8 +39,7 @@ internal static class NativeMethods
         // The request is 616 bytes. convex_mat at 24 and the three transforms from 152 each span
         // 128 bytes, which fits 16 doubles of 8 bytes each.
         CheckStructSize<GeomStepRequest>(616);
-        GeomStepRequest request;
-        request = default;
+        GeomStepRequest request = default;
         CheckFieldOffset(ref request, ref request.cube_tree, nameof(request.cube_tree), 0);
         CheckFieldOffset(ref request, ref request.attachment, nameof(request.attachment), 8);
         CheckFieldOffset(ref request, ref request.operand, nameof(request.operand), 16);
@@ -66,8 +65,7 @@ internal static class NativeMethods
         // The answer is 136 bytes. Both boxes take 24 bytes each, and the int fields run 4 bytes
         // apart from 88 to 132.
         CheckStructSize<GeomStepAnswer>(136);
-        GeomStepAnswer answer;
-        answer = default;
+        GeomStepAnswer answer = default;
         CheckFieldOffset(ref answer, ref answer.products, nameof(answer.products), 0);
         CheckFieldOffset(ref answer, ref answer.engagement, nameof(answer.engagement), 8);
         CheckFieldOffset(ref answer, ref answer.bbox_min, nameof(answer.bbox_min), 16);

@@ -6,7 +6,7 @@ namespace CubeTreeDemo
     /// <summary>
     /// v012 points at the three vertices of one triangle.
     /// </summary>
-    internal unsafe delegate void VertexCallback(nint _op, vec3f_t* v012);
+    internal unsafe delegate void VertexCallback(nint op, vec3f_t* v012);
     internal static class SweptableNative
     {
         [DllImport("core.dll", EntryPoint = "sweptable__new")]

@@ -136,9 +136,9 @@ public class Sweptable : IGetSweptable, IVolumeRemover, IExpandToBox3d, IDisposa
         this._nativeSweptable = new(CreateNativeTable(this.Stl));
     }
 
-    private unsafe static IntPtr CreateNativeTable(Stl CollisionStl)
+    private unsafe static IntPtr CreateNativeTable(Stl stl)
     {
-        ReadOnlySpan<tri3d_t> tris = CollectionsMarshal.AsSpan(CollisionStl.Tris);
+        ReadOnlySpan<tri3d_t> tris = CollectionsMarshal.AsSpan(stl.Tris);
         fixed (tri3d_t* p = tris)
             return SweptableNative.Create(p, tris.Length);
     }
@@ -214,8 +214,7 @@ public class Sweptable : IGetSweptable, IVolumeRemover, IExpandToBox3d, IDisposa
             // Once disposed, a sweep returns null even while pins keep the native table alive.
             if (_isReleased)
                 return null;
-            var CurrentResolution = NativeTopoStl3dFractionTolerance;
-            var handle = SweptableNative.Sweep(_nativeSweptable.GetHandle(), ref pre, ref cur, CurrentResolution);
+            var handle = SweptableNative.Sweep(_nativeSweptable.GetHandle(), ref pre, ref cur, NativeTopoStl3dFractionTolerance);
             GC.KeepAlive(this);
             // A zero handle from the native sweep becomes null.
             return handle == 0 ? null : new CachedTris(handle);
