@@ -5,4 +5,3 @@ global using Milling = Hi.Milling;
 global using Common = Hi.Common;
 global using Coloring = Hi.Coloring;
 global using Disp = Hi.Disp;
-global using Geom = SyraVo;

@@ -35,7 +35,7 @@ namespace Hi.Milling {
 				BullNoseApt.Reg( factory );
 				ConeApt.Reg( factory );
 				TaperApt.Reg( factory );
-				factory.Generators.TryAdd( XName, (t, file, dir, p, _) => new GeneralApt( t ) );
+				factory.Generators.TryAdd( XName, (src, baseDirectory, relFile, progress, res) => new GeneralApt( src ) );
 			}
 
 			private double diameter, rc, rr, rz, fluteHeight, alpha, beta;
@@ -161,13 +161,12 @@ namespace Hi.Milling {
 				// built directly, without the agreement check or the derivative.
 				if ( Beta_rad == 0 ) {
 					double v = Diameter_mm / 2;
-					var z = new box3d_t( new vec3d_t( -v, -v, 0 ), new vec3d_t( v, v, FluteHeight_mm ) );
-					z.ExpandToBox3d( ref dst );
+					var box = new box3d_t( new vec3d_t( -v, -v, 0 ), new vec3d_t( v, v, FluteHeight_mm ) );
+					box.ExpandToBox3d( ref dst );
 					return;
 				}
 				// When the derivative is null (refused or failed), dst is left unchanged.
-				AptDerivative? dv = AptDerivative;
-				dv?.ExpandToBox3d( ref dst );
+				AptDerivative?.ExpandToBox3d( ref dst );
 			}
 
 			public void ClearCache() {

@@ -9,7 +9,7 @@ namespace Hi.Milling.Apts
     /// <summary>
     /// GeneralAptに対する微分表現．形状解析用．
     /// </summary>
-    public class AptDerivative : Geom.IExpandToBox3d, Geom.IGetZrContour, Geom.IGenStl
+    public class AptDerivative : IExpandToBox3d, IGetZrContour, IGenStl
     {
         /// <summary>
         /// This is a relative tolerance: GetRadius scales it by the flute height, so a 50 mm flute
@@ -197,8 +197,7 @@ namespace Hi.Milling.Apts
             {
                 // This is the asin of the horizontal offset from the arc centre. In the example it
                 // runs from 0 at z 0 to pi/2 at z 5.
-                double ret = Math.Asin((this.GetRadius(z) - Apt.Rr_mm) / Apt.Rc_mm);
-                return ret;
+                return Math.Asin((this.GetRadius(z) - Apt.Rr_mm) / Apt.Rc_mm);
             }
             {
                 return Math.PI / 2 - Apt.Beta_rad;
@@ -271,7 +270,7 @@ namespace Hi.Milling.Apts
         /// This default is shared by every instance, so assigning it changes all later GenStl calls
         /// that pass null.
         /// </summary>
-        private static IPolarResolution2d DefaultPolarResolution2d_=new PolarResolution2d(1,Geom.MathUtil.ToRad(5));
+        private static IPolarResolution2d DefaultPolarResolution2d_=new PolarResolution2d(1,MathUtil.ToRad(5));
         /// <summary>
         /// GenStl関数に渡す場合の解像度が不明の場合に，用いられたもの．
         /// </summary>
@@ -283,20 +282,18 @@ namespace Hi.Milling.Apts
             {
                 resolution = DefaultPolarResolution2d;
             }    
-            GeneralApt detailwireinfo = this.Apt?.GetGeneralApt();
-            if (detailwireinfo == null)
+            GeneralApt generalApt = this.Apt?.GetGeneralApt();
+            if (generalApt == null)
             {
                 return 0;
             }
-            else if (detailwireinfo.Rc_mm != 0)
+            else if (generalApt.Rc_mm != 0)
             {
                 // This is the same arc sweep that GetZrList walks.
-                double aa_rad = Math.PI / 2 - detailwireinfo.Alpha_rad - detailwireinfo.Beta_rad;
-
-                var detailPolarResolution = resolution;
+                double aa_rad = Math.PI / 2 - generalApt.Alpha_rad - generalApt.Beta_rad;
 
                 // Rc上の各点において，平面検出のThreshold内か判定したい．
-                double dangle = Math.Acos((detailwireinfo.Rc_mm - detailPolarResolution.LinearResolution_mm) / detailwireinfo.Rc_mm);
+                double dangle = Math.Acos((generalApt.Rc_mm - resolution.LinearResolution_mm) / generalApt.Rc_mm);
                 // dangle is the largest step t with Rc(1 - cos t) equal to the linear resolution.
                 // When the resolution exceeds 2 Rc, the acos argument drops below -1 and gives
                 // NaN. Infinity then leaves the angle limit alone in charge.
@@ -305,13 +302,11 @@ namespace Hi.Milling.Apts
                     dangle = double.PositiveInfinity;
                 }
 
-                double delMax_rad = Math.Min(dangle, detailPolarResolution.AngleResolution_rad);
+                double delMax_rad = Math.Min(dangle, resolution.AngleResolution_rad);
                 // The count is rounded up to even. Example: Rc 5, linear 1 and 5 degrees give
                 // acos(0.8) = 36.9 degrees, which loses to 5 degrees, so a 90 degree sweep gives
                 // 18.
-                int AHalfDiv = (int)Math.Ceiling(aa_rad/ delMax_rad / 2) * 2;
-
-                return AHalfDiv;
+                return (int)Math.Ceiling(aa_rad/ delMax_rad / 2) * 2;
             }
             else
             {
@@ -321,11 +316,11 @@ namespace Hi.Milling.Apts
         }
 
 
-        public Geom.Stl GenStl(IPolarResolution2d resolution)
+        public Stl GenStl(IPolarResolution2d resolution)
         {
             // A null resolution is replaced only inside GetHalfDivision; Cylindroid.GenStl still
             // receives the null.
-            return new Geom.Cylindroid(GetZrList(GetHalfDivision(resolution)).ToArray()).GenStl(resolution);
+            return new Cylindroid(GetZrList(GetHalfDivision(resolution)).ToArray()).GenStl(resolution);
         }
 
 

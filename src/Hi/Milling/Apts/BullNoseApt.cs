@@ -68,15 +68,12 @@ namespace Hi.Milling.Apts
 
         public object Duplicate(params object[] res)
         {
-            var ret = new BullNoseApt()
+            return new BullNoseApt()
             {
                 Diameter_mm = this.Diameter_mm,
                 Rc_mm = this.Rc_mm,
                 FluteHeight_mm = this.FluteHeight_mm,
-
             };
-
-            return ret;
         }
 
         public BullNoseApt()
@@ -88,7 +85,7 @@ namespace Hi.Milling.Apts
             get
             {
                 // Rc uses its own format string, unlike flute height and diameter.
-                return $"{$"{Resources.Strings.GetText162()}{FluteHeight_mm.ToString(Resources.Strings.GetText157())}{Resources.Strings.GetText158()}{Diameter_mm.ToString(Resources.Strings.GetText157())}{Resources.Strings.GetText163()}{Rc_mm.ToString(Resources.Strings.GetText164())}"}";
+                return $"{Resources.Strings.GetText162()}{FluteHeight_mm.ToString(Resources.Strings.GetText157())}{Resources.Strings.GetText158()}{Diameter_mm.ToString(Resources.Strings.GetText157())}{Resources.Strings.GetText163()}{Rc_mm.ToString(Resources.Strings.GetText164())}";
             }
         }
 

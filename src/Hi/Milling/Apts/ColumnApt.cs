@@ -68,15 +68,12 @@ namespace Hi.Milling.Apts
 
         public object Duplicate(params object[] res)
         {
-            var ret = new ColumnApt()
+            return new ColumnApt()
             {
                 Diameter_mm = this.Diameter_mm,
                 Rc_mm = this.Rc_mm,
                 FluteHeight_mm = this.FluteHeight_mm,
-
             };
-
-            return ret;
         }
 
         public ColumnApt()

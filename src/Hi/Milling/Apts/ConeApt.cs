@@ -20,7 +20,7 @@ namespace Hi.Milling.Apts
             factory = factory ?? XFactory.Default;
             // TryAdd keeps whichever generator was registered first under this name, so calling
             // Reg again never replaces it.
-            factory.Generators.TryAdd(XName, (a, b, c, d, e) => new ConeApt(a));
+            factory.Generators.TryAdd(XName, (src, baseDirectory, relFile, progress, res) => new ConeApt(src));
         }
 
         public static string XName => $"{nameof(ConeApt)}_m";
@@ -113,8 +113,7 @@ namespace Hi.Milling.Apts
             // Derived value r·tan(Alpha): Diameter 10 and 45° give r = 5 and a = 5. As Alpha nears
             // 90° this grows without bound.
             var a = r * Math.Tan(Alpha_rad);
-            var d = r;
-            return new GeneralApt(Diameter_mm, 0, d, a, Alpha_rad, 0, FluteHeight_mm);
+            return new GeneralApt(Diameter_mm, 0, r, a, Alpha_rad, 0, FluteHeight_mm);
         }
 
         /// <inheritdoc/>

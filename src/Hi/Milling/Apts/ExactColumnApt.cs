@@ -17,7 +17,7 @@ namespace Hi.Milling.Apts
             factory = factory ?? XFactory.Default;
             // TryAdd keeps the first generator registered under this name, so a repeated Reg call
             // has no effect.
-            factory.Generators.TryAdd(XName, (a, b, c, d, e) => new ExactColumnApt(a));
+            factory.Generators.TryAdd(XName, (src, baseDirectory, relFile, progress, res) => new ExactColumnApt(src));
         }
 
         public static string XName => $"{nameof(ExactColumnApt)}_m";

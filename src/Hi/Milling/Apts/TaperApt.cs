@@ -17,7 +17,7 @@ public class TaperApt : IAptBased, IGetGeneralApt, IAbstractNote, IGetDiameter, 
 	{
 		factory ??= XFactory.Default;
 		// TryAdd keeps an existing entry, so calling Reg again never replaces a generator.
-		factory.Generators.TryAdd ( XName, ( a, b, c, d, e )=> new TaperApt ( a ) );
+		factory.Generators.TryAdd ( XName, ( src, baseDirectory, relFile, progress, res )=> new TaperApt ( src ) );
 	}
 
 	/// <summary>
