@@ -91,10 +91,9 @@ namespace SyveVan
                 IntPtr p = attachmentPtr;
                 if (p == IntPtr.Zero)
                     return;
-                vec3d_t c = value;
                 // The colour is narrowed to float precision for native storage, so reading it back
                 // may differ slightly from what was set.
-                vec3f_t f = new(c);
+                vec3f_t f = new(value);
                 CbtrAttachmentSetRgb(p, f.x, f.y, f.z);
             }
         }

@@ -114,10 +114,10 @@ public class CubeTreeFile : IMakeXmlSource, ISourceFile, IToPresentDto
         int nodeCountCat1 = BinaryPrimitives.ReadInt32LittleEndian(head);
         // A first field outside 0..26 rejects the file before the format field is looked at.
         if (nodeCountCat1 < 0 || nodeCountCat1 > 26) return false;
-        int hintValue = BinaryPrimitives.ReadInt32LittleEndian(head[4..]);
+        int format = BinaryPrimitives.ReadInt32LittleEndian(head[4..]);
         // Format 8 has no fixed body length: it only needs 118 bytes and a 16-bit value at offset
         // 116 whose high byte is zero.
-        if (hintValue == 8) {
+        if (format == 8) {
             if (head.Length < 118) return false;
             return (BinaryPrimitives.ReadInt16LittleEndian(head[116..]) & ~0xFF) == 0;
         }
@@ -188,7 +188,7 @@ public class CubeTreeFile : IMakeXmlSource, ISourceFile, IToPresentDto
         // another registration, does not replace it.
         factory.Generators.TryAdd(
             CubeTreeFile.XName,
-            (e,d,f,g,args) => new CubeTreeFile(e, d));
+            (src, baseDirectory, relFile, progress, res) => new CubeTreeFile(src, baseDirectory));
     }
 
     #endregion

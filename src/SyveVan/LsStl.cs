@@ -9,7 +9,6 @@ namespace SyveVan {
         public nint LsStlPtr { get; set; } = 0;
         public LsStl(NativeStl nativeStl) {
             this.LsStlPtr = LsStl_New_By_Stl3D(nativeStl.StlPtr);
-            return;
         }
 
 
@@ -33,13 +32,13 @@ namespace SyveVan {
         }
         #endregion
 
-        #region cpp-port : C++ OriginalDllImport
+        #region DLL function imports
 
         [DllImport("core.dll", EntryPoint = "linear_sweepable_stl__new_by_stl3d")]
-        private static extern nint LsStl_New_By_Stl3D(nint p0);
+        private static extern nint LsStl_New_By_Stl3D(nint stl3d);
 
         [DllImport("core.dll", EntryPoint = "linear_sweepable_stl__delete")]
-        private static extern void LsStl_Delete(nint p0);
+        private static extern void LsStl_Delete(nint lsStl);
 
         [DllImport("core.dll", EntryPoint = "LsStl_GenBufferedTris")]
         internal static extern unsafe nint LsStl_GenBufferedTris(nint p0, double* p1, double* p2);

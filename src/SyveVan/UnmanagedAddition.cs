@@ -62,13 +62,13 @@ public class UnmanagedAddition : IDisplayee, IExpandToBox3d, IDisposable
             // available after Dispose.
             if (contactContours != null) return contactContours;
             CheckDisposed();
-            int count = addition__GetContactContoursBufSize(GetPtr());
+            int bufSize = addition__GetContactContoursBufSize(GetPtr());
             // The core writes into a pinned managed buffer of the size it reported; the buffer is
             // then parsed with the same layout as Substraction.ContactContoursReadBin.
-            fixed (byte* bytes = new byte[count])
+            fixed (byte* bytes = new byte[bufSize])
             {
                 addition__GetContactContours(GetPtr(), bytes);
-                using var byteStream = new UnmanagedMemoryStream(bytes, count);
+                using var byteStream = new UnmanagedMemoryStream(bytes, bufSize);
                 using (var reader = new BinaryReader(byteStream))
                 {
                     int outerCount = reader.ReadInt32();
@@ -76,14 +76,13 @@ public class UnmanagedAddition : IDisplayee, IExpandToBox3d, IDisposable
                     for (int outerIndex = 0; outerIndex < outerCount; outerIndex++)
                     {
                         int innerCount = reader.ReadInt32();
-                        var innerCbtr = new List<vec3d_t>(innerCount);
+                        var contour = new List<vec3d_t>(innerCount);
                         for (int innerIndex = 0; innerIndex < innerCount; innerIndex++)
                         {
-                            SyraVo.vec3d_t point = new(reader);
-                            innerCbtr.Add(point);
+                            contour.Add(new vec3d_t(reader));
                         }
 
-                        contactContours.Add(innerCbtr);
+                        contactContours.Add(contour);
                     }
                 }
             }
@@ -114,7 +113,7 @@ public class UnmanagedAddition : IDisplayee, IExpandToBox3d, IDisposable
         // The flag makes the native destructor run once across Dispose and the finalizer.
         if (!disposed)
         {
-            addition__dtor(GetPtr()); ;
+            addition__dtor(GetPtr());
             addition = System.IntPtr.Zero;
             disposed = true;
         }

@@ -29,10 +29,10 @@ public class UnmanagedSubstraction : IDisplayee, IExpandToBox3d, IDisposable
     private static extern double substraction__GetContactContourArea(nint substractionPtr);
 
     [DllImport("core.dll")]
-    private static extern void substraction_GetExpandToBox3d(nint addition, ref box3d_t box3D);
+    private static extern void substraction_GetExpandToBox3d(nint substractionPtr, ref box3d_t box3D);
 
     [DllImport("core.dll")]
-    private static extern void substraction_Render(nint addition, ref bind_t bind);
+    private static extern void substraction_Render(nint substractionPtr, ref bind_t bind);
 
     public nint SubstractionPtr { get; private set; }
     private List<List<vec3d_t>>? contactContours;
@@ -75,14 +75,13 @@ public class UnmanagedSubstraction : IDisplayee, IExpandToBox3d, IDisposable
                     for (int outerIndex = 0; outerIndex < outerCount; outerIndex++)
                     {
                         int innerCount = reader.ReadInt32();
-                        var innerCbtr = new List<vec3d_t>(innerCount);
+                        var contour = new List<vec3d_t>(innerCount);
                         for (int innerIndex = 0; innerIndex < innerCount; innerIndex++)
                         {
-                            SyraVo.vec3d_t point = new(reader);
-                            innerCbtr.Add(point);
+                            contour.Add(new vec3d_t(reader));
                         }
 
-                        contactContours.Add(innerCbtr);
+                        contactContours.Add(contour);
                     }
                 }
             }

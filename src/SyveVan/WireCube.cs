@@ -33,9 +33,9 @@ public class WireCube : IDisplayee, IExpandToBox3d
 
     public static Segment3d GetEdgeSegment3d(box3d_t box, int edgeIndex)
     {
-        var bit0 = GetCorner(edgeIndex, false);
-        var bit2 = GetCorner(edgeIndex, true);
-        return new(GetCornerVertex(box, bit0), GetCornerVertex(box, bit2));
+        var head = GetCorner(edgeIndex, false);
+        var tail = GetCorner(edgeIndex, true);
+        return new(GetCornerVertex(box, head), GetCornerVertex(box, tail));
     }
 
     public static int GetDir(int edgeIndex)
@@ -51,7 +51,7 @@ public class WireCube : IDisplayee, IExpandToBox3d
     }
     public void Display(Bind bind)
     {
-        Box3dDispUtil.DisplayLine(new(0, 0, 0, 1, 1, 1), bind);
+        Box3dDispUtil.DisplayLine(box3d_t.UnitBox, bind);
 
         bind.Rgb = new vec3d_t(0.9, 0.9, 1);
         for (int i = 0; i < 8; ++i)
