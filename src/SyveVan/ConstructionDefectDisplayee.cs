@@ -62,16 +62,10 @@ public class ConstructionDefectDisplayee : IDisplayee, IExpandToBox3d, IDisposab
 	public void Display(Bind bind) {
 		if (!HasDefects) { return; }
 
-		Drawing defBoxesDraw;
-		Drawing[] defTrisDraw;
-		int[] defTrisDraw_pickingID;
-		List<box3d_t> selDefBoxesCube;
-		int[] selDefBoxesCube_pickingID;
-		ulong localShareGroupGeneration;
 		lock (syncRoot) {
 			if (disposed || defectBoxes == null) { return; }
 
-			localShareGroupGeneration = DispEngine.ShareGroupGeneration;
+			ulong localShareGroupGeneration = DispEngine.ShareGroupGeneration;
 			// A drawing belongs to one GPU share group, so a changed ShareGroupGeneration forces
 			// the box and wire drawings to be rebuilt even when they already exist.
 			if (boxesDrawing == null || shareGroupGeneration != localShareGroupGeneration) {
@@ -91,21 +85,16 @@ public class ConstructionDefectDisplayee : IDisplayee, IExpandToBox3d, IDisposab
 				boxPickingIds = boxPicks!.Select(x => x.PickingID).ToArray();
 			}
 
-			// Copies are taken inside the lock, and the drawing below also runs under it, so Dispose
-			// cannot release the drawings while they are shown.
-			defBoxesDraw = boxesDrawing;
-			defTrisDraw = wireDrawings;
-			defTrisDraw_pickingID = wirePickingIds!;
-			selDefBoxesCube = defectBoxes;
-			selDefBoxesCube_pickingID = boxPickingIds!;
+			// The drawing below also runs under the lock, so Dispose cannot release the drawings
+			// while they are shown.
 			using (new RgbSwap(bind, new(1, 1, 0))) {
 				const double DefTriLineWidth = 2;
 				using (new LineWidthSwap(DefTriLineWidth)) {
-					// defTrisDraw and its picking ids come from the same wirePicks in the same order,
+					// wireDrawings and its picking ids come from the same wirePicks in the same order,
 					// so index i matches one triangle edge with its pick.
-					for (int i = 0; i < defTrisDraw.Length; ++i) {
-						bind.PickID = defTrisDraw_pickingID[i];
-						defTrisDraw[i].Display(bind);
+					for (int i = 0; i < wireDrawings.Length; ++i) {
+						bind.PickID = wirePickingIds![i];
+						wireDrawings[i].Display(bind);
 					}
 					// PickID is reset so later drawing by other displayees is not reported as this
 					// defect.
@@ -115,17 +104,17 @@ public class ConstructionDefectDisplayee : IDisplayee, IExpandToBox3d, IDisposab
 			using (new RgbSwap(bind, new vec3d_t(1, 0, 1))) {
 				const double SelDefBoxLineWidth = 1;
 				using (new LineWidthSwap(SelDefBoxLineWidth)) {
-					defBoxesDraw.Display(bind);
+					boxesDrawing.Display(bind);
 				}
 
 				const double CubicalFlagSize = 16;
-				// selDefBoxesCube and its picking ids both follow the order of the shown defect nodes,
+				// defectBoxes and its picking ids both follow the order of the shown defect nodes,
 				// so index i pairs a box with its BoxDefectPick.
-				for (int i = 0; i < selDefBoxesCube.Count; ++i) {
-					bind.PickID = selDefBoxesCube_pickingID[i];
+				for (int i = 0; i < defectBoxes.Count; ++i) {
+					bind.PickID = boxPickingIds![i];
 					// The marker is drawn at the box center with a fixed flag size; Pop must match
 					// this push or later model transforms are offset.
-					bind.ModelMatStack.PushMul(new mat4d_t(selDefBoxesCube[i].Center));
+					bind.ModelMatStack.PushMul(new mat4d_t(defectBoxes[i].Center));
 					CubicalFlagDrawing.StaticDisplay(bind, CubicalFlagSize);
 					bind.ModelMatStack.Pop();
 				}
@@ -166,14 +155,14 @@ public class ConstructionDefectDisplayee : IDisplayee, IExpandToBox3d, IDisposab
 						wireDrawings = null;
 					}
 					if (wirePicks != null) {
-						foreach (var curDraw in wirePicks) {
-							curDraw.Dispose();
+						foreach (var pick in wirePicks) {
+							pick.Dispose();
 						}
 						wirePicks = null;
 					}
 					if (boxPicks != null) {
-						foreach (var curDraw in boxPicks) {
-							curDraw.Dispose();
+						foreach (var pick in boxPicks) {
+							pick.Dispose();
 						}
 						boxPicks = null;
 					}
@@ -188,9 +177,9 @@ public class ConstructionDefectDisplayee : IDisplayee, IExpandToBox3d, IDisposab
 
 	public void Dispose() { Dispose(true); }
 
-	private BoxDefectPick CreateBoxPick(DefectNodeInfo d) => new(d, this);
+	private BoxDefectPick CreateBoxPick(DefectNodeInfo node) => new(node, this);
 
-	private IEnumerable<WireDefectPick> CreateWirePicks(DefectNodeInfo d) => d.TriWireInfos.Select(x => new WireDefectPick(x.Tri, x.EdgeIndex, d.Box, this));
+	private IEnumerable<WireDefectPick> CreateWirePicks(DefectNodeInfo node) => node.TriWireInfos.Select(x => new WireDefectPick(x.Tri, x.EdgeIndex, node.Box, this));
 
 	private class BoxDefectPick : Pickable {
 		private readonly DefectNodeInfo node;
@@ -200,9 +189,9 @@ public class ConstructionDefectDisplayee : IDisplayee, IExpandToBox3d, IDisposab
 		public box3d_t Box => Node.Box;
 		private ConstructionDefectDisplayee Owner => owner;
 
-		public BoxDefectPick(DefectNodeInfo d, ConstructionDefectDisplayee e) {
-			node = d;
-			owner = e;
+		public BoxDefectPick(DefectNodeInfo node, ConstructionDefectDisplayee owner) {
+			this.node = node;
+			this.owner = owner;
 		}
 
 		public override void OnMouseDown(mouse_button_event_t e, DispEngine dispEngine) {
@@ -235,13 +224,13 @@ public class ConstructionDefectDisplayee : IDisplayee, IExpandToBox3d, IDisposab
 		public box3d_t GetBox() => box;
 		private ConstructionDefectDisplayee? Owner => owner;
 
-		public WireDefectPick(tri3d_t d, int e, box3d_t f) {
-			triangle = d;
-			edgeIndex = e;
-			box = f;
+		public WireDefectPick(tri3d_t triangle, int edgeIndex, box3d_t box) {
+			this.triangle = triangle;
+			this.edgeIndex = edgeIndex;
+			this.box = box;
 		}
-		public WireDefectPick(tri3d_t d, int e, box3d_t f, ConstructionDefectDisplayee g) : this(d, e, f) {
-			owner = g;
+		public WireDefectPick(tri3d_t triangle, int edgeIndex, box3d_t box, ConstructionDefectDisplayee owner) : this(triangle, edgeIndex, box) {
+			this.owner = owner;
 		}
 
 		public override void OnMouseDown(mouse_button_event_t e, DispEngine dispEngine) {

@@ -82,15 +82,11 @@ public class InfDefectDisplayee : IDisplayee, IExpandToBox3d, IDisposable
     public void Display(Bind bind)
     {
         if (!HasDefects) return;
-        Drawing edgeDrawing;
-        Drawing faceDrawing;
-        List<box3d_t> defectBoxes;
-        ulong currentGen;
         // Drawings are rebuilt under the lock when missing or when the display share-group
         // generation has changed, since old drawings may belong to a dropped group.
         lock (displayLock) {
             if (disposed || DefectBoxes == null) return;
-            currentGen = DispEngine.ShareGroupGeneration;
+            ulong currentGen = DispEngine.ShareGroupGeneration;
             if (this.defectEdgeDrawing == null || this.defectFaceDrawing == null || builtShareGroupGeneration != currentGen) {
                 this.defectEdgeDrawing?.Dispose();
                 this.defectFaceDrawing?.Dispose();
@@ -98,22 +94,19 @@ public class InfDefectDisplayee : IDisplayee, IExpandToBox3d, IDisposable
                 this.defectFaceDrawing = Box3dDispUtil.ToLineDraw(DefectBoxes, true);
                 builtShareGroupGeneration = currentGen;
             }
-            // Local copies are taken under the lock, and the drawing below also runs under it, so
-            // a concurrent Dispose cannot dispose these instances while they are shown.
-            edgeDrawing = this.defectEdgeDrawing;
-            faceDrawing = this.defectFaceDrawing;
-            defectBoxes = DefectBoxes;
+            // The drawing below also runs under the lock, so a concurrent Dispose cannot dispose
+            // these instances while they are shown.
             // 欠陥の辺を赤で描く．
             using (new RgbSwap(bind, new vec3d_t(1, 0, 0)))
             using (new LineWidthSwap(2.0)) {
-                edgeDrawing.Display(bind);
+                this.defectEdgeDrawing.Display(bind);
             }
             // 欠陥ボックスを紫で描き，中心に旗を立てる．
             using (new RgbSwap(bind, new vec3d_t(1, 0, 1))) {
                 using (new LineWidthSwap(1.0)) {
-                    faceDrawing.Display(bind);
+                    this.defectFaceDrawing.Display(bind);
                 }
-                foreach (var box in defectBoxes) {
+                foreach (var box in DefectBoxes) {
                     bind.ModelMatStack.PushMul(new mat4d_t(box.Center));
                     CubicalFlagDrawing.StaticDisplay(bind, 16.0);
                     bind.ModelMatStack.Pop();
