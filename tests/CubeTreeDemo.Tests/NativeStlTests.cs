@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CubeTreeDemo.Tests;
 
-/// <summary>CollisionShapes shared by the issue-3 tests (meshes, poses, revolved solids).</summary>
+/// <summary>CollisionShapes shared by the collision tests (meshes, poses, revolved solids).</summary>
 internal static class CollisionShapes
 {
     public static box3d_t B(double x0, double y0, double z0, double x1, double y1, double z1) => new(x0, y0, z0, x1, y1, z1);

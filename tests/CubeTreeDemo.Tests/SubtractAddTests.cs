@@ -5,7 +5,7 @@ using Xunit;
 
 namespace CubeTreeDemo.Tests;
 
-/// <summary>Small trees for the issue-5 tests: unit boxes on a 0.25 grid, built without a licence.</summary>
+/// <summary>Small trees for the subtract and add tests: unit boxes on a 0.25 grid, built without a licence.</summary>
 static class SmallCubeTrees
 {
     public static Stl Mesh(params box3d_t[] boxes) => new(boxes.SelectMany(b => new Stl(b).Tris).ToList());
